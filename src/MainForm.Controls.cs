@@ -7,7 +7,7 @@ namespace HiveDownloader
     public partial class MainForm
     {
         // ---------- 仓库预设 ----------
-        static readonly string[][] Repos = new string[][] {
+        internal static readonly string[][] Repos = new string[][] {
             new string[] {"模型 (Models)", "models.530"},
             new string[] {"图标 (Icons)", "icons.541"},
             new string[] {"皮肤 (Skins)", "skins.552"},
@@ -49,7 +49,7 @@ namespace HiveDownloader
             txtStartPage = T("1", 52); txtEndPage = T("", 62);
             txtKeywords = T("", 200); txtExclude = T("", 190);
             txtAuthor = T("", 110); txtExtra = T("", 160); txtLimit = T("0", 56);
-            chkAllKw = C("", false);
+            chkAllKw = C("全部命中", false);
             numRating = N(0, 5, 0, 0.5M, 64);
             numDownloads = N(0, 1000000, 0, 10, 78);
 
@@ -61,23 +61,23 @@ namespace HiveDownloader
             AddRow(t, Row(L("最低评分："), numRating, L("最低下载量："), numDownloads, L("最多下载："), txtLimit));
             AddRow(t, Row(L("附加参数："), txtExtra, Note("如 tag=9、order=rating")));
             lblTagSummary = L("（未选择）"); lblTagSummary.ForeColor = Color.FromArgb(0, 90, 160);
-            btnGotoTags = B("", 92); btnGotoTags.Click += (s, e) => { tabs.SelectedIndex = 1; LoadTagsAsync(); };
+            btnGotoTags = B("选择标签…", 92); btnGotoTags.Click += (s, e) => { tabs.SelectedIndex = 1; LoadTagsAsync(); };
             AddRow(t, Row(L("已选标签："), lblTagSummary, btnGotoTags));
-            chkListOnly = C("", false);
+            chkListOnly = C("只列清单不下载", false);
             AddRow(t, Row(chkListOnly));
 
             // ---- 下载设置 ----
             AddRow(t, Head("3. 下载设置"));
             txtOutDir = T(System.IO.Path.Combine(HiveEngine.AppDir, "下载"), 286);
-            btnBrowse = B("", 56); btnBrowse.Click += (s, e) => BrowseOut();
+            btnBrowse = B("浏览…", 56); btnBrowse.Click += (s, e) => BrowseOut();
             AddRow(t, Row(L("输出目录："), txtOutDir, btnBrowse));
-            chkSkipExisting = C("", true);
-            chkOnlyNew = C("", false);
-            chkResume = C("", false);
+            chkSkipExisting = C("跳过已存在", true);
+            chkOnlyNew = C("只下未收录过的", false);
+            chkResume = C("断点续传", false);
             AddRow(t, Row(chkSkipExisting, chkOnlyNew, chkResume));
             AddRow(t, Row(Note("“只下未收录过的”＝查已收录索引 + 已有同名文件，已经有的会跳过")));
-            chkExtract = C("", false); chkDelZip = C("", false);
-            chkFlat = C("", false); txtFlatDir = T("", 190);
+            chkExtract = C("下载后解压", false); chkDelZip = C("解压后删压缩包", false);
+            chkFlat = C("统一目录", false); txtFlatDir = T("", 190);
             AddRow(t, Row(chkExtract, chkDelZip, chkFlat));
             AddRow(t, Row(L("统一目录："), txtFlatDir, Note("留空＝输出目录\\仓库名（例：下载\\图标）；勾了「统一目录」时图标等都摊平放这里，同名同大小跳过、同名不同内容加 _2 后缀；命令行 --flat-extract / --flat-dir")));
             numDelay = N(0, 60000, 1500, 100, 78);
@@ -94,24 +94,24 @@ namespace HiveDownloader
             AddRow(t, Row(Note("分段数 >1 ＝ 同一个包开多条 Range 连接并行下（站点限速是按连接的，能提速；仅对 ≥2MB 的包生效）；总连接数 ≈ 并发数 × 分段数")));
             numThumbDelay = N(0, 5000, 250, 50, 72);
             numPreviewLimit = N(1, 2000, 60, 10, 68);
-            chkLongPause = C("", true);
+            chkLongPause = C("定时长休息", true);
             AddRow(t, Row(L("缩略图间隔(ms)："), numThumbDelay, L("预览上限："), numPreviewLimit, chkLongPause));
 
             lblIndexInfo = Note("已收录索引：0 条");
-            btnScanIndex = B("", 150); btnScanIndex.Click += (s, e) => ScanIndex();
+            btnScanIndex = B("扫描已有目录补录索引…", 150); btnScanIndex.Click += (s, e) => ScanIndex();
             AddRow(t, Row(lblIndexInfo, btnScanIndex));
 
-            btnStart = B("", 108); btnStop = B("", 88); btnOpen = B("", 118);
+            btnStart = B("开始下载", 108); btnStop = B("停止", 88); btnOpen = B("打开输出目录", 118);
             btnStop.Enabled = false;
             btnStart.Click += (s, e) => StartRun();
             btnStop.Click += (s, e) => StopRun();
             btnOpen.Click += (s, e) => OpenDir(txtOutDir.Text);
 
             numShotSize = N(96, 512, 256, 64, 74);
-            chkAutoShot = C("", false); chkShotNew = C("", true);
-            btnShot = B("", 116);
+            chkAutoShot = C("下载后自动出图", false); chkShotNew = C("只给新模型出图", true);
+            btnShot = B("为模型出图", 116);
             btnShot.Click += (s, e) => StartShotRun();
-            btnTexCache = B("", 124);
+            btnTexCache = B("建立贴图缓存…", 124);
             btnTexCache.Click += (s, e) => StartTexCache();
 
             AddRow(t, Row(L("截图边长："), numShotSize, chkAutoShot, chkShotNew));

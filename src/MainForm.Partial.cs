@@ -15,9 +15,9 @@ namespace HiveDownloader
             top.RowStyles.Add(new RowStyle(SizeType.Percent, 100));
             p.Controls.Add(top);
 
-            btnLoadTags = B("", 140); btnLoadTags.Click += (s, e) => LoadTagsAsync();
-            btnClearTags = B("", 84); btnClearTags.Click += (s, e) => SetAllTags(false);
-            chkMatchAll = C("", false);
+            btnLoadTags = B("抓取该仓库的标签", 140); btnLoadTags.Click += (s, e) => LoadTagsAsync();
+            btnClearTags = B("全部清除", 84); btnClearTags.Click += (s, e) => SetAllTags(false);
+            chkMatchAll = C("须包含全部所选标签", false);
             var bar1 = Row(btnLoadTags, btnClearTags, chkMatchAll);
             bar1.Dock = DockStyle.Top;
             top.Controls.Add(bar1, 0, 0);
@@ -42,9 +42,9 @@ namespace HiveDownloader
 
             txtPrevFrom = T("1", 46); txtPrevTo = T("1", 46);
             numPrevLimit = N(1, 2000, 60, 10, 68);
-            btnPreview = B("", 88); btnPreviewStop = B("", 62);
-            btnSelAll = B("", 60); btnSelNone = B("", 68); btnSelInvert = B("", 60);
-            btnSelUnindexed = B("", 92); btnDownloadChecked = B("", 96);
+            btnPreview = B("抓取预览", 88); btnPreviewStop = B("停止", 62);
+            btnSelAll = B("全选", 60); btnSelNone = B("全不选", 68); btnSelInvert = B("反选", 60);
+            btnSelUnindexed = B("只选未收录", 92); btnDownloadChecked = B("下载勾选项", 96);
             btnPreview.Click += (s, e) => LoadPreviewAsync();
             btnPreviewStop.Click += (s, e) => StopPreview();
             btnSelAll.Click += (s, e) => CheckAll(true);
@@ -106,7 +106,7 @@ namespace HiveDownloader
             txtLinks = new TextBox { Multiline = true, ScrollBars = ScrollBars.Vertical, Dock = DockStyle.Fill };
             t.Controls.Add(txtLinks, 0, 1);
 
-            btnLinksStart = B("", 120); btnLinksOpen = B("", 120);
+            btnLinksStart = B("下载这些链接", 120); btnLinksOpen = B("打开输出目录", 120);
             btnLinksStart.Click += (s, e) => StartLinkRun();
             btnLinksOpen.Click += (s, e) => OpenDir(txtOutDir.Text);
             var bar = Row(btnLinksStart, btnLinksOpen);

@@ -20,7 +20,7 @@ namespace HiveDownloader
             // ---------- 检查 / 自测更新（不开窗体，结果写控制台）----------
             if (HasFlag(args, "--check-update") || HasFlag(args, "--检查更新"))
             {
-                AttachConsole(-1);
+                try { AttachConsole(-1); } catch { }
                 try { Console.SetOut(ConOut()); } catch { }
                 Environment.ExitCode = Updater.CheckInteractively(null);
                 return;
@@ -28,7 +28,7 @@ namespace HiveDownloader
             var updTest = UpdArg(args, "--更新自测");
             if (updTest != null)
             {
-                AttachConsole(-1);
+                try { AttachConsole(-1); } catch { }
                 try { Console.SetOut(ConOut()); } catch { }
                 Environment.ExitCode = Updater.SelfTest(updTest.Length == 0 ? null : updTest,
                                                        HasFlag(args, "--apply"));
