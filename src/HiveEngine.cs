@@ -21,6 +21,4 @@ public partial class HiveEngine
     public string IndexFile() => throw new NotImplementedException();
     public void LoadIndex() => throw new NotImplementedException();
     public int ScanFolderIntoIndex(string folder, Action<string> log) => throw new NotImplementedException();
-    public void DoShots() => throw new NotImplementedException();
-    public void BuildTexCacheOnly() => throw new NotImplementedException();
 }
