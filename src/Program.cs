@@ -203,7 +203,7 @@ namespace HiveDownloader
                 }
                 else if (opt.TexRoots.Count > 0)
                 {
-                    new HiveEngine { Opt = opt }.BuildTexCacheOnly();
+                    engine.BuildTexCacheOnly();
                 }
                 else if (!onlyLinks) engine.Run();
             }
