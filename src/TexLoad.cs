@@ -50,8 +50,8 @@ namespace HiveDownloader
             int w = (int)BitConverter.ToUInt32(b, 12), h = (int)BitConverter.ToUInt32(b, 16);
             if (w <= 0 || h <= 0 || w > 4096 || h > 4096) return null;
             var off = new uint[16]; var sz = new uint[16];
-            for (int i = 0; i < 16; i++) off[i] = BitConverter.ToUInt32(b, 20 + i * 4);
-            for (int i = 0; i < 16; i++) sz[i] = BitConverter.ToUInt32(b, 84 + i * 4);
+            for (int i = 0; i < 16; i++) off[i] = BitConverter.ToUInt32(b, 28 + i * 4);
+            for (int i = 0; i < 16; i++) sz[i] = BitConverter.ToUInt32(b, 92 + i * 4);
             int o0 = (int)off[0], s0 = (int)sz[0];
             if (o0 <= 0 || o0 + s0 > b.Length) return null;
             if (compression == 0)
@@ -68,7 +68,7 @@ namespace HiveDownloader
             int pixels = w * h;
             if (o0 + pixels > b.Length) return null;
             // alpha 层：按字节数判定为 1bit / 4bit / 8bit
-            int alphaBpp = 0; uint alphaDepth = BitConverter.ToUInt32(b, 24);
+            int alphaBpp = 0; uint alphaDepth = (uint)(pixels * BitConverter.ToUInt32(b, 8) / 8);
             if (alphaDepth > 0)
             {
                 if ((int)alphaDepth == pixels / 8) alphaBpp = 1;
