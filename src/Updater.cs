@@ -8,8 +8,6 @@ using System.Text;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("HiveDownloader.Tests")]
-
 namespace HiveDownloader
 {
     /// <summary>更新：读清单（WMC_UPDATE_URL）、比较版本、下载校验、替换 exe，启动时后台检查并在窗口里询问。</summary>
