@@ -1,8 +1,9 @@
 namespace HiveDownloader;
 
-// 骨架：由 issue 5 填充
+// 出图与贴图缓存
 public partial class HiveEngine
 {
-    public void DoShots() => throw new NotImplementedException();
-    public void BuildTexCacheOnly() => throw new NotImplementedException();
+    public void DoShots() => ShotRunner.Run(Opt.OutDir, Opt.ShotSize, Opt.OnlyNewShot, Opt.TexRoots.ToArray(), Opt.TexMax, OnLog, () => Cancelled);
+
+    public void BuildTexCacheOnly() => TexCache.Build(Opt.TexRoots.ToArray(), OnLog, Opt.TexMax);
 }
