@@ -1,7 +1,5 @@
 using System.Text;
 
-[assembly: System.Runtime.CompilerServices.InternalsVisibleTo("HiveDownloader.Tests")]
-
 namespace HiveDownloader;
 
 /// <summary>批量出图：outDir 下每个 .mdx 渲染到 模型截图\，并登记到 截图索引.csv。</summary>
