@@ -168,20 +168,23 @@ public partial class HiveEngine
         }
         long total = r.Content.Headers.ContentLength ?? -1;
         bool ranges = r.Headers.AcceptRanges.Contains("bytes");
-        if (!Opt.Resume) File.Delete(tmp);
-        long have = File.Exists(tmp) ? new FileInfo(tmp).Length : 0;
-        if (have > 0 && ranges)
+        long have = Opt.Resume && File.Exists(tmp) ? new FileInfo(tmp).Length : 0;
+        if (have > 0 && have <= total && ranges)
         {
             r.Dispose();
             Log($"      断点续传：{name} 已有 {Size(have)}");
             Part(url, tmp, have, total - 1, null);
         }
-        else if (Opt.Segments > 1 && ranges && total >= 2 << 20)
+        else
         {
-            r.Dispose();
-            Segments(url, tmp = path + ".seg", total);
+            File.Delete(tmp);
+            if (Opt.Segments > 1 && ranges && total >= 2 << 20)
+            {
+                r.Dispose();
+                Segments(url, tmp = path + ".seg", total);
+            }
+            else Part(url, tmp, 0, total - 1, r);
         }
-        else Part(url, tmp, 0, total - 1, r);
         File.Delete(path);
         File.Move(tmp, path);
         it.SavedPath = path; it.SavedBytes = new FileInfo(path).Length; it.Status = "已下载"; it.Indexed = true;

@@ -134,7 +134,7 @@ public partial class HiveEngine
             {
                 var why = ex.GetBaseException().Message;
                 if (n >= Opt.Retries || ex is WebException { Status: WebExceptionStatus.ProtocolError })
-                    throw new Exception($"请求失败{(n > 0 ? $"（已重试 {n} 次）" : "")}：{url}：{why}", ex);
+                    throw new Exception($"请求失败{(n > 0 ? $"（已重试 {n} 次）" : "")}：{Abs(url)}：{why}", ex);
                 Log($"      第 {n + 1} 次请求失败（{why}），重试 …");
             }
     }

@@ -13,7 +13,7 @@ public class EngineSiteTests
     /// <summary>测试用引擎：无间隔，日志收进 log。</summary>
     internal static HiveEngine Eng(string outDir, List<string> log, Action<Options>? set = null)
     {
-        var o = new Options { OutDir = outDir, DelayMs = 0, DelayJitterMs = 0, Retries = 1, TimeoutMs = 5000 };
+        var o = new Options { OutDir = outDir, DelayMs = 0, DelayJitterMs = 0, Retries = 1 };
         set?.Invoke(o);
         return new HiveEngine { Opt = o, OnLog = s => { lock (log) log.Add(s); } };
     }
@@ -40,8 +40,8 @@ public class EngineSiteTests
         var a = all[0];
         Assert.Equal(("models.530", "Arthas & Frostmourne", "Hero", 1, "Kael", 4.5, 12L, 1234L, 9L, 5678L),
             (a.Repo, a.Name, a.Category, a.Page, a.Author, a.Rating, a.RatingCount, a.Downloads, a.Comments, a.Views));
-        Assert.Equal(("Human, Hero", new[] { 9, 20 }, "12.9 KB", "/threads/arthas-death-knight.374059/", _site.Url + "/data/thumbs/374059_tn.jpg"),
-            (a.Tags, a.TagIds, a.SizeText, a.ThreadPath, a.ThumbUrl));
+        Assert.Equal(("Human, Hero", "9,20", "12.9 KB", "/threads/arthas-death-knight.374059/", _site.Url + "/data/thumbs/374059_tn.jpg"),
+            (a.Tags, string.Join(",", a.TagIds), a.SizeText, a.ThreadPath, a.ThumbUrl));
         Assert.InRange(a.SizeBytes, 12.85 * 1024, 12.95 * 1024);
         Assert.Equal((2, "Footman <Elite>", "Huntress \"Moon\" Rider", 712.0), (all[4].Page, all[2].Name, all[3].Name, all[2].SizeBytes));
 
@@ -77,8 +77,7 @@ public class EngineSiteTests
         }
         var big = items[0].ThumbUrl.Replace("_tn.jpg", "");
         Assert.NotNull(Img.Decode(eng.DownloadBytes(big + ".jpg", 0)));
-        var ex = Assert.Throws<Exception>(() => eng.DownloadBytes(big + ".webp", 0));
-        Assert.Contains("404", ex.Message);
+        Assert.Contains("404", Assert.Throws<Exception>(() => eng.DownloadBytes(big + ".webp", 0)).Message);
         Assert.DoesNotContain(log, l => l.Contains("重试"));
     }
 
@@ -99,22 +98,23 @@ public class EngineSiteTests
     }
 
     [Fact]
-    public void Errors_DeadSiteAndWrongProxyAfterRetries_CancelEndsAWait()
+    public void Errors_DeadSiteAndWrongProxyAfterRetries_ProxyUsed_CancelEndsAWait()
     {
         using var tmp = new TempDir();
-        foreach (var (site, proxy) in new[] { ("http://127.0.0.1:1", ""), (_site.Url, "127.0.0.1:1") })
+        try
         {
-            var log = new List<string>();
-            Environment.SetEnvironmentVariable("WMC_HIVE_SITE", site);
-            try
+            // 本机地址 Mono 不走代理，所以用假主机名；替身也能当代理
+            foreach (var (site, proxy) in new[] { ("http://127.0.0.1:1", ""), ("http://hive.invalid", "http://127.0.0.1:1") })
             {
+                var log = new List<string>();
+                Environment.SetEnvironmentVariable("WMC_HIVE_SITE", site);
                 var ex = Assert.Throws<Exception>(() => Eng(tmp.Path, log, o => { o.Retries = 2; o.Proxy = proxy; }).FetchTags("models.530"));
-                Assert.Contains("已重试 2 次", ex.Message);
-                Assert.Contains("refused", ex.Message, StringComparison.OrdinalIgnoreCase);
+                Assert.Matches("已重试 2 次.*refused", ex.Message);
                 Assert.Equal(2, log.Count(l => l.Contains("重试")));
             }
-            finally { _site.Use(); }
+            Assert.Equal(7, Eng(tmp.Path, new(), o => o.Proxy = "127.0.0.1:" + new Uri(_site.Url).Port).FetchTags("models.530").Count);
         }
+        finally { _site.Use(); }
 
         var eng = Eng(tmp.Path, new(), o => o.DelayMs = 30000);
         var sw = Stopwatch.StartNew();
