@@ -334,14 +334,13 @@ namespace HiveDownloader
                 Bitmap thumb = Img.Thumb(src, 96);
                 if (!string.IsNullOrEmpty(it.ThumbUrl) && !imgCache.ContainsKey("tn:" + it.ThumbUrl))
                     imgCache["tn:" + it.ThumbUrl] = Img.Thumb(src, 192);
-                ilThumb.Images.Add(thumb);
+                ilThumb.Images.Add(thumb);   // Mono 的 ImageList 持有该图，不能释放
                 int idx = ilThumb.Images.Count - 1;
                 ListViewItem li;
                 if (itemMap.TryGetValue(it, out li)) {
                     li.ImageIndex = idx;
                     if (li.Index >= 0) lvPrev.RedrawItems(li.Index, li.Index, false);
                 }
-                thumb.Dispose();
             } catch { } finally { src.Dispose(); }
         }
 
@@ -573,7 +572,7 @@ namespace HiveDownloader
         {
             try {
                 Directory.CreateDirectory(dir);
-                AppendLog("自检：DeviceDpi=" + DeviceDpi + "  字体=" + Font.Name + " " + Font.Size.ToString("0.##") + "pt  客户区=" + ClientSize.Width + "x" + ClientSize.Height);
+                AppendLog("自检：DeviceDpi=" + (int)CurrentAutoScaleDimensions.Width + "  字体=" + Font.Name + " " + Font.Size.ToString("0.##") + "pt  客户区=" + ClientSize.Width + "x" + ClientSize.Height);
                 tabs.SelectedIndex = 0;
                 Application.DoEvents(); SaveShot(dir, "t1_main");
 
@@ -646,7 +645,7 @@ namespace HiveDownloader
         {
             foreach (var cb in tagBoxes) {
                 var ti = cb.Tag as TagInfo;
-                if (ti != null && (ti.Display == name || ti.Name == name)) { cb.Checked = true; return; }
+                if (ti != null && (ti.Display == name || ti.Name == name)) { cb.CheckState = CheckState.Checked; return; }
             }
         }
 
@@ -654,7 +653,8 @@ namespace HiveDownloader
         {
             try {
                 using (var bmp = new Bitmap(ClientSize.Width, ClientSize.Height)) {
-                    DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                    if (Type.GetType("Mono.Runtime") == null) DrawToBitmap(bmp, new Rectangle(0, 0, bmp.Width, bmp.Height));
+                    else using (var g = Graphics.FromImage(bmp)) g.CopyFromScreen(PointToScreen(Point.Empty), Point.Empty, bmp.Size);   // Mono 的 DrawToBitmap 不画子控件
                     bmp.Save(Path.Combine(dir, name + ".png"), System.Drawing.Imaging.ImageFormat.Png);
                 }
             } catch (Exception ex) { AppendLog("截图失败：" + ex.Message); }

@@ -14,7 +14,7 @@ public sealed class SiteFixture : IDisposable
 
     public SiteFixture() : this(Array.Empty<string>()) { }
 
-    public SiteFixture(params string[] args)
+    internal SiteFixture(params string[] args)
     {
         var psi = new ProcessStartInfo("python3", "\"" + Path.Combine(RepoRoot, "stubs", "hivesite.py") + "\" --port 0 " + string.Join(" ", args))
         {
