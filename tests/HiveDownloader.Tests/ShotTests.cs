@@ -30,10 +30,13 @@ public class ShotTests
 
         var log = DoShots(t.Path);
         string shots = t.Sub("模型截图");
-        using (var tex = TexLoad.Load(t.Sub(Path.Combine("footman", "footman.blp"))))
-            foreach (var c in Enumerable.Range(0, tex.Width * tex.Height).Select(i => tex.GetPixel(i % tex.Width, i / tex.Width))
-                         .GroupBy(c => c.ToArgb()).OrderByDescending(g => g.Count()).Take(2))
-                Assert.True(Shows(Path.Combine(shots, "footman_footman.png"), c.First()), "替身模型的贴图色 " + c.First());
+        using (var tex = TexLoad.Load(t.Sub(Path.Combine("footman", "footman.blp"))))   // BLP1：黑边 + 黄蓝棋盘
+        {
+            Assert.Equal(Color.Black.ToArgb(), tex.GetPixel(0, 0).ToArgb());
+            Assert.Equal(Color.FromArgb(0, 90, 255).ToArgb(), tex.GetPixel(1, 1).ToArgb());
+        }
+        foreach (var c in new[] { Color.FromArgb(255, 220, 0), Color.FromArgb(0, 90, 255) })
+            Assert.True(Shows(Path.Combine(shots, "footman_footman.png"), c), "替身模型的贴图色 " + c);
         Assert.True(Shows(Path.Combine(shots, "r1000.png"), Color.Blue));
         Assert.True(Shows(Path.Combine(shots, "r1100.png"), Color.Blue));
         Assert.Contains(log, l => l.StartsWith("出图 r1000.mdx：v1000，几何 2 组 / 4 面"));
