@@ -22,6 +22,7 @@ from urllib.parse import parse_qs, quote, unquote, urlsplit
 
 A = None  # parsed arguments
 ROWS, TAGS = [], []  # catalog rows (dicts), tags (dicts) in file order
+BYID, TAGNAME = {}, {}  # id → row, tag id → name
 E = lambda s: html.escape(str(s), quote=True)
 
 
@@ -43,10 +44,9 @@ def fpath(name):
 
 
 def block(r):
-    tagname = {t["id"]: t["name"] for t in TAGS}
     author = r["author"]
     member = re.sub(r"[^a-z0-9]+", "-", author.lower()).strip("-") + f".{zlib.crc32(author.encode()) % 1000}"
-    tags = "".join(f'<li><a data-tag="{E(t)}" href="/repositories/{E(r["repo"])}/?tag={E(t)}">{E(tagname.get(t, t))}</a></li>'
+    tags = "".join(f'<li><a data-tag="{E(t)}" href="/repositories/{E(r["repo"])}/?tag={E(t)}">{E(TAGNAME.get(t, t))}</a></li>'
                    for t in r["tags"].split(";") if t)
     return (f'<div class="resource" data-id="{E(r["id"])}" data-category="{E(r["category"])}">\n'
             f'  <a class="resource-title" href="/threads/{E(r["slug"])}.{E(r["id"])}/">{E(r["name"])}</a>\n'
@@ -136,26 +136,25 @@ class Handler(BaseHTTPRequestHandler):
             return self.answer(429, b"Too Many Requests\n", "text/plain", {"Retry-After": "1"})
         u = urlsplit(self.path)
         path, q = unquote(u.path), parse_qs(u.query, keep_blank_values=True)
-        byid = {r["id"]: r for r in ROWS}
         m = re.fullmatch(r"/repositories/([^/]+)/?", path)
         if m:
             page = repo_page(m.group(1), q)
             return self.html(page) if page else self.nf()
         m = re.fullmatch(r"/(?:threads|resources|bundles)/[^/]*\.(\d+)/?", path)
-        if m and m.group(1) in byid:
-            return self.html(resource_page(byid[m.group(1)]))
+        if m and m.group(1) in BYID:
+            return self.html(resource_page(BYID[m.group(1)]))
         m = re.fullmatch(r"/bundles/[^/]*\.(\d+)/download", path)
-        if m and m.group(1) in byid:
-            r = byid[m.group(1)]
+        if m and m.group(1) in BYID:
+            r = BYID[m.group(1)]
             if (q.get("token") or [""])[0] != token(r["id"]):
                 return self.answer(403, b"Forbidden: bad token\n", "text/plain")
             return self.file(fpath(r["file"]), "application/octet-stream", r["file"])
         m = re.fullmatch(r"/attachments/(.+)\.(\d+)/?", path)
-        if m and m.group(2) in byid and byid[m.group(2)]["file"] == m.group(1):
+        if m and m.group(2) in BYID and BYID[m.group(2)]["file"] == m.group(1):
             return self.file(fpath(m.group(1)), "application/octet-stream", m.group(1))
         m = re.fullmatch(r"/data/thumbs/(\d+)(_tn)?\.jpg", path)
-        if m and m.group(1) in byid:
-            return self.file(fpath(byid[m.group(1)]["thumb"] + (m.group(2) or "") + ".jpg"), "image/jpeg")
+        if m and m.group(1) in BYID:
+            return self.file(fpath(BYID[m.group(1)]["thumb"] + (m.group(2) or "") + ".jpg"), "image/jpeg")
         if A.update and path == "/update/manifest.txt":
             return self.answer(200, manifest(f"http://127.0.0.1:{self.server.server_port}").encode(), "text/plain; charset=utf-8")
         if A.update and path == "/update/" + os.path.basename(A.update):
@@ -204,7 +203,7 @@ class Server(ThreadingHTTPServer):
 
 
 def main():
-    global A, ROWS, TAGS
+    global A, ROWS, TAGS, BYID, TAGNAME
     p = argparse.ArgumentParser(description="Hive Workshop site and update server stand-in")
     p.add_argument("--port", type=int, default=8765)
     p.add_argument("--data", default=os.path.join(os.path.dirname(os.path.abspath(__file__)), "site"))
@@ -219,6 +218,8 @@ def main():
         ROWS = list(csv.DictReader(f))
     with open(os.path.join(A.data, "tags.csv"), encoding="utf-8", newline="") as f:
         TAGS = list(csv.DictReader(f))
+    BYID = {r["id"]: r for r in ROWS}
+    TAGNAME = {t["id"]: t["name"] for t in TAGS}
     srv = Server(("127.0.0.1", A.port), Handler)
     print(f"http://127.0.0.1:{srv.server_port}", flush=True)
     try:
