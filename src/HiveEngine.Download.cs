@@ -201,8 +201,8 @@ public partial class HiveEngine
         return true;
     }
 
-    /// <summary>把 url 的 [from, to] 写进文件的同一位置（to &lt; 0＝到结尾）；失败后从已写到处续传，自己重试。</summary>
-    void Part(string url, string file, long from, long to, HttpResponseMessage? first)
+    /// <summary>把 url 的 [from, to] 写进文件的同一位置（to &lt; 0＝到结尾）；失败后从已写到处续传，自己重试。moved 收到已写到的位置。</summary>
+    void Part(string url, string file, long from, long to, HttpResponseMessage? first, Action<long>? moved = null)
     {
         long pos = from;
         Retry(url, () =>
@@ -215,22 +215,28 @@ public partial class HiveEngine
             {
                 if (to < 0) fs.SetLength(pos);
                 fs.Position = pos;
-                Copy(r, fs, n => pos += n);
+                Copy(r, fs, n => { pos += n; moved?.Invoke(pos); });
             }
             if (to >= 0 && pos != to + 1) throw new IOException($"连接中断（{pos - from}/{to + 1 - from} 字节）");
             return 0;
         });
     }
 
-    /// <summary>≥2MB 且支持 Range：分 Segments 段同时下到同一个文件。</summary>
+    /// <summary>≥2MB 且支持 Range：分 Segments 段同时下到同一个文件；停止或失败时从 0 起连续写好的前段留作 .part。</summary>
     void Segments(string url, string file, long total)
     {
         int k = Opt.Segments;
         long step = (total + k - 1) / k;
+        var at = Enumerable.Range(0, k).Select(i => i * step).ToArray();   // 各段已写到的位置
         Log($"      分 {k} 段下载（{Size(total)}）");
         using (var fs = new FileStream(file, FileMode.Create)) fs.SetLength(total);
-        try { Threads(k, i => Part(url, file, i * step, Math.Min(total, (i + 1) * step) - 1, null)); }
-        catch { File.Delete(file); throw; }
+        try { Threads(k, i => Part(url, file, i * step, Math.Min(total, (i + 1) * step) - 1, null, p => at[i] = p)); }
+        catch
+        {
+            using (var fs = new FileStream(file, FileMode.Open)) fs.SetLength(at.Where((p, i) => p < Math.Min(total, (i + 1) * step)).First());
+            File.Move(file, Path.ChangeExtension(file, ".part"));
+            throw;
+        }
     }
 
     /// <summary>只解 zip：解到同名文件夹，或摊平到统一目录（同名同大小跳过，同名不同内容加 _2、_3…）。</summary>

@@ -163,6 +163,21 @@ public class EngineTransferTests : IClassFixture<BigSite>
         Assert.Equal(_big.Big, File.ReadAllBytes(file));
         Assert.Contains(log, l => l.Contains("分 3 段"));
 
+        // 分段下载中途停止：替身上的文件截短让第 2 段断流，重试时按停止；从 0 起写好的前段留作 .part，开着断点续传接着下
+        var served = Path.Combine(_big.Data.Path, "files", "big.bin");
+        var stop = Eng(tmp.Path, log, o => o.Segments = 2);
+        stop.OnLog = s =>
+        {
+            if (s.Contains("分 2 段")) File.WriteAllBytes(served, _big.Big.Take(1_250_001).ToArray());
+            if (s.Contains("重试")) { Thread.Sleep(300); stop.Cancelled = true; }
+        };
+        File.Delete(file);
+        Assert.Throws<OperationCanceledException>(() => stop.RunLinkList(links));
+        File.WriteAllBytes(served, _big.Big);
+        Eng(tmp.Path, log, o => { o.Resume = true; o.Segments = 2; }).RunLinkList(links);
+        Assert.Contains(log, l => l.Contains("断点续传"));
+        Assert.Equal(_big.Big, File.ReadAllBytes(file));
+
         var mark = Enumerable.Repeat((byte)0xEE, 1 << 20).ToArray();   // 上次留下的半截（内容做了记号）
         foreach (var resume in new[] { true, false })
         {

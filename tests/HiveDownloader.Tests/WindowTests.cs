@@ -63,6 +63,7 @@ public class WindowTests
         using var site = new SiteFixture("--update", pub, "--update-version", "1.5.0");
         Environment.SetEnvironmentVariable("WMC_UPDATE_URL", site.Url + "/update/manifest.txt");
         string asked = null;
+        var exe = File.ReadAllBytes(Updater.ExePath);
         try
         {
             Updater.StartBackgroundCheck(new string[0]);
@@ -85,7 +86,8 @@ public class WindowTests
         }
         finally { Environment.SetEnvironmentVariable("WMC_UPDATE_URL", null); }
         Assert.Equal("软件更新", asked);
-        Assert.Equal("新版", File.ReadAllText(pub));
+        Assert.Equal(exe, File.ReadAllBytes(Updater.ExePath));   // 答“否”：运行中的 exe 不换，也不留 .old/.download
+        Assert.False(File.Exists(Updater.ExePath + ".old") || File.Exists(Updater.ExePath + ".download"));
     }
 
     [Fact]
