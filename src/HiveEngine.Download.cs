@@ -227,13 +227,14 @@ public partial class HiveEngine
     {
         int k = Opt.Segments;
         long step = (total + k - 1) / k;
+        long End(int i) => Math.Min(total, (i + 1) * step);                 // 第 i 段结尾之后的位置
         var at = Enumerable.Range(0, k).Select(i => i * step).ToArray();   // 各段已写到的位置
         Log($"      分 {k} 段下载（{Size(total)}）");
         using (var fs = new FileStream(file, FileMode.Create)) fs.SetLength(total);
-        try { Threads(k, i => Part(url, file, i * step, Math.Min(total, (i + 1) * step) - 1, null, p => at[i] = p)); }
+        try { Threads(k, i => Part(url, file, i * step, End(i) - 1, null, p => at[i] = p)); }
         catch
         {
-            using (var fs = new FileStream(file, FileMode.Open)) fs.SetLength(at.Where((p, i) => p < Math.Min(total, (i + 1) * step)).First());
+            using (var fs = new FileStream(file, FileMode.Open)) fs.SetLength(at.Where((p, i) => p < End(i)).First());
             File.Move(file, Path.ChangeExtension(file, ".part"));
             throw;
         }
