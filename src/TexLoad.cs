@@ -84,9 +84,9 @@ namespace HiveDownloader
                 Buffer.BlockCopy(b, aOff2, ar, 0, (int)alphaDepth);
                 if (alphaBpp == 8) Buffer.BlockCopy(ar, 0, alpha, 0, pixels);
                 else if (alphaBpp == 1)
-                    for (int i = 0; i < pixels; i++) { int bi = i / 8, bit = i % 8; alpha[i] = (byte)(((ar[bi] >> (7 - bit)) & 1) == 1 ? 255 : 0); }
+                    for (int i = 0; i < pixels; i++) { int bi = i / 8, bit = i % 8; alpha[i] = (byte)(((ar[bi] >> bit) & 1) == 1 ? 255 : 0); }
                 else
-                    for (int i = 0; i < pixels; i++) { int bi = i / 2; int v = i % 2 == 0 ? ar[bi] >> 4 : ar[bi] & 0x0F; alpha[i] = (byte)(v * 17); }
+                    for (int i = 0; i < pixels; i++) { int bi = i / 2; int v = i % 2 == 0 ? ar[bi] & 0x0F : ar[bi] >> 4; alpha[i] = (byte)(v * 17); }
             }
             var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
             var bd = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
@@ -95,7 +95,7 @@ namespace HiveDownloader
             {
                 int idx = b[o0 + i] * 4; byte bb = pal[idx], gg = pal[idx + 1], rr = pal[idx + 2];
                 byte a = alpha != null ? alpha[i] : (byte)255;
-                if (alpha == null && idx + 3 < pal.Length) a = pal[idx + 3];
+                if (alpha == null && alphaDepth > 0 && idx + 3 < pal.Length) a = pal[idx + 3];
                 px[i * 4] = bb; px[i * 4 + 1] = gg; px[i * 4 + 2] = rr; px[i * 4 + 3] = a;
             }
             Marshal.Copy(px, 0, bd.Scan0, px.Length); bmp.UnlockBits(bd);
@@ -105,12 +105,12 @@ namespace HiveDownloader
         // ---------------- BLP2：DXT1 / DXT3 / DXT5 块 对齐到 4×4 ----------------
         private static Bitmap LoadBlp2(byte[] b)
         {
-            uint compression = BitConverter.ToUInt32(b, 4);
-            int alphaDepth = (int)BitConverter.ToUInt32(b, 8);
-            uint alphaEnc = BitConverter.ToUInt32(b, 12);
-            int w = (int)BitConverter.ToUInt32(b, 16), h = (int)BitConverter.ToUInt32(b, 20);
+            uint compression = b[8];
+            int alphaDepth = b[9];
+            uint alphaEnc = b[10];
+            int w = (int)BitConverter.ToUInt32(b, 12), h = (int)BitConverter.ToUInt32(b, 16);
             if (w <= 0 || h <= 0 || w > 4096 || h > 4096) return null;
-            int off = (int)BitConverter.ToUInt32(b, 24), size = (int)BitConverter.ToUInt32(b, 28);
+            int off = (int)BitConverter.ToUInt32(b, 20), size = (int)BitConverter.ToUInt32(b, 84);
             if (off <= 0 || off + size > b.Length) return null;
             var data = new byte[size]; Buffer.BlockCopy(b, off, data, 0, size);
             var rgba = new byte[w * h * 4];
@@ -152,22 +152,23 @@ namespace HiveDownloader
         {
             var rgba = new byte[16 * 4];
             var cols = new byte[16]; // BGRA * 4
-            int c0 = blk[0] | (blk[1] << 8), c1 = blk[2] | (blk[3] << 8);
+            int co = alphaEnc == 0 ? 0 : 8; // DXT3/DXT5：前 8 字节是 alpha，颜色在后 8 字节
+            int c0 = blk[co] | (blk[co + 1] << 8), c1 = blk[co + 2] | (blk[co + 3] << 8);
             var pal = new int[4]; pal[0] = Rgb565(c0); pal[1] = Rgb565(c1);
             if (alphaEnc == 0)
             {
-                pal[2] = c0 > c1 ? Mix(pal[0], pal[1], 1, 3) : Mix(pal[0], pal[1], 1, 2);
-                pal[3] = c0 > c1 ? Mix(pal[0], pal[1], 3, 1) : 0;
+                pal[2] = c0 > c1 ? Mix(pal[0], pal[1], 2, 1) : Mix(pal[0], pal[1], 1, 1);
+                pal[3] = c0 > c1 ? Mix(pal[0], pal[1], 1, 2) : 0;
             }
             else
             {
-                pal[2] = Mix(pal[0], pal[1], 1, 3); pal[3] = Mix(pal[0], pal[1], 3, 1);
+                pal[2] = Mix(pal[0], pal[1], 2, 1); pal[3] = Mix(pal[0], pal[1], 1, 2);
             }
             for (int i = 0; i < 4; i++)
             {
                 cols[i * 4] = (byte)(pal[i] & 0xFF); cols[i * 4 + 1] = (byte)((pal[i] >> 8) & 0xFF); cols[i * 4 + 2] = (byte)((pal[i] >> 16) & 0xFF); cols[i * 4 + 3] = 255;
             }
-            uint ci = BitConverter.ToUInt32(blk, 4);
+            uint ci = BitConverter.ToUInt32(blk, co + 4);
             for (int i = 0; i < 16; i++)
             {
                 int ix = (int)((ci >> (i * 2)) & 3);
@@ -234,7 +235,7 @@ namespace HiveDownloader
             if (w <= 0 || h <= 0 || w > 4096 || h > 4096) return null;
             int idOff = 18 + idl;
             if (cmap != 0) return null;
-            bool rle = itype == 10 || itype == 9; bool gray = itype == 3 || itype == 11;
+            bool rle = itype == 10 || itype == 9 || itype == 11; bool gray = itype == 3 || itype == 11;
             int cb = bpp / 8;
             if (!gray && cb != 3 && cb != 4) return null;
             var rgba = new byte[w * h * 4];
@@ -251,7 +252,7 @@ namespace HiveDownloader
                 for (int k = 0; k < count && n < w * h; k++, n++)
                 {
                     if (run) p = runStart;
-                    if (p + cb > b.Length) break;
+                    if (p + cb > b.Length) { n = w * h; break; } // 数据不够：余下留空
                     if (gray)
                     { byte v = b[p++]; rgba[n * 4] = v; rgba[n * 4 + 1] = v; rgba[n * 4 + 2] = v; rgba[n * 4 + 3] = 255; }
                     else
@@ -261,13 +262,14 @@ namespace HiveDownloader
                     }
                 }
             }
-            // TGA 底左原点 → 镜像成顶左
+            // TGA 底左原点 → 镜像成顶左（描述字节第 5 位标明顶左原点的不翻）
+            bool topLeft = (b[17] & 0x20) != 0;
             var bmp = new Bitmap(w, h, PixelFormat.Format32bppArgb);
             var bd = bmp.LockBits(new Rectangle(0, 0, w, h), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
             var outp = new byte[rgba.Length];
             int rowLen = w * 4;
             for (int y = 0; y < h; y++)
-                Buffer.BlockCopy(rgba, (h - 1 - y) * rowLen, outp, y * rowLen, rowLen);
+                Buffer.BlockCopy(rgba, (topLeft ? y : h - 1 - y) * rowLen, outp, y * rowLen, rowLen);
             Marshal.Copy(outp, 0, bd.Scan0, outp.Length); bmp.UnlockBits(bd);
             return bmp;
         }
@@ -376,7 +378,7 @@ namespace HiveDownloader
         // 4 频叠噪
         private static float Value(int x, int y, uint seed)
         {
-            float amp = 0.5f, sum = 0, freq = 1;
+            float amp = 0.5f, sum = 0, freq = 1f / 16;
             for (int o = 0; o < 4; o++)
             {
                 int xi = (int)(x * freq), yi = (int)(y * freq);

@@ -90,6 +90,41 @@ public class ShotTests
         Assert.DoesNotContain(got, f => f.EndsWith(".txt"));
     }
 
+    [Fact]
+    public void Blp2DxtBlp1WithoutAlphaAndShortTga_Decoded()
+    {
+        // BLP2 8×8：DXT1 / DXT3 / DXT5 块，两端红、蓝，第 r 行用第 r 色（红、蓝、2:1、1:2）
+        var rows = new[] { Color.FromArgb(255, 0, 0), Color.FromArgb(0, 0, 255), Color.FromArgb(170, 0, 85), Color.FromArgb(85, 0, 170) };
+        foreach (var (enc, alpha) in new[] { (0, new byte[0]), (1, Enumerable.Repeat((byte)255, 8).ToArray()), (7, new byte[] { 255, 0, 0, 0, 0, 0, 0, 0 }) })
+        {
+            using var tex = TexLoad.LoadBytes(Blp2((byte)enc, alpha), "x.blp");
+            Assert.Equal(rows.Select(c => c.ToArgb()), Enumerable.Range(4, 4).Select(y => tex.GetPixel(5, y).ToArgb()));
+        }
+        // BLP1 没有 alpha 层、调色板第四字节为 0：不透明
+        var blp1 = new MemoryStream();
+        var w = new BinaryWriter(blp1);
+        w.Write(Encoding.ASCII.GetBytes("BLP1")); w.Write(1); w.Write(0); w.Write(2); w.Write(2); w.Write(4); w.Write(0);
+        w.Write(156 + 1024); w.Write(new byte[60]); w.Write(4); w.Write(new byte[60]);
+        w.Write(new byte[] { 0, 200, 0, 0 }); w.Write(new byte[1020 + 4]);
+        using (var tex = TexLoad.LoadBytes(blp1.ToArray(), "x.blp"))
+            Assert.Equal(Color.FromArgb(0, 200, 0).ToArgb(), tex.GetPixel(1, 1).ToArgb());
+        // 像素数据不够的 TGA：读完就停，不卡死
+        var tga = new byte[] { 0, 0, 2, 0, 0, 0, 0, 0, 0, 0, 0, 0, 4, 0, 4, 0, 24, 0 }.Concat(Enumerable.Repeat((byte)255, 15)).ToArray();
+        Assert.True(Task.Run(() => TexLoad.LoadBytes(tga, "x.tga")).Wait(5000));
+    }
+
+    static byte[] Blp2(byte alphaEnc, byte[] alpha)
+    {
+        var ms = new MemoryStream();
+        var w = new BinaryWriter(ms);
+        uint ci = 0;
+        for (int i = 0; i < 16; i++) ci |= (uint)(i / 4) << (2 * i);
+        w.Write(Encoding.ASCII.GetBytes("BLP2")); w.Write(1); w.Write(new byte[] { 2, 8, alphaEnc, 0 }); w.Write(8); w.Write(8);
+        w.Write(1172); w.Write(new byte[60]); w.Write(4 * (alpha.Length + 8)); w.Write(new byte[60 + 1024]);
+        for (int k = 0; k < 4; k++) { w.Write(alpha); w.Write((ushort)0xF800); w.Write((ushort)0x001F); w.Write(ci); }
+        return ms.ToArray();
+    }
+
     /// <summary>图里有没有该颜色（允许光照明暗）。</summary>
     static bool Shows(string png, Color c)
     {
