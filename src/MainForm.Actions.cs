@@ -254,7 +254,7 @@ namespace HiveDownloader
             ilThumb.Images.Clear(); previewItems.Clear(); itemMap.Clear(); imgCache.Clear();
             picBig.Image = null;
 
-            HiveEngine eng = NewEngine(o);
+            HiveEngine eng = NewEngine(o, true);
             prevEngine = eng;
 
             var t = new Thread(() => {
@@ -496,11 +496,11 @@ namespace HiveDownloader
             });
         }
 
-        HiveEngine NewEngine(Options o)
+        HiveEngine NewEngine(Options o, bool preview = false)
         {
             var eng = new HiveEngine();
             eng.Opt = o;
-            _engine = eng;
+            if (!preview) _engine = eng;   // 预览引擎另记在 prevEngine，不顶掉正在下载的引擎
             eng.OnLog = (s) => Ui(() => AppendLog(s));
             eng.OnCurrent = (s) => Ui(() => { lblStatus.Text = s; });
             eng.OnPercent = (pc) => Ui(() => SetBar(pc));

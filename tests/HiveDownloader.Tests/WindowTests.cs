@@ -55,6 +55,24 @@ public class WindowTests
     }
 
     [Fact]
+    public void PreviewDuringADownload_StopStillStopsTheDownload()
+    {
+        using var tmp = new TempDir();
+        using var form = new MainForm();
+        form.Show();
+        All(form).OfType<TextBox>().First(t => t.Text.EndsWith("下载")).Text = tmp.Path;
+        var tabs = All(form).OfType<TabControl>().First();
+        var start = All(form).OfType<Button>().First(b => b.Text == "开始下载");
+        start.PerformClick();
+        tabs.SelectedIndex = 2;
+        All(form).OfType<Button>().First(b => b.Text == "抓取预览").PerformClick();
+        tabs.SelectedIndex = 0;
+        start.Parent.Controls.OfType<Button>().First(b => b.Text == "停止").PerformClick();
+        for (int i = 0; i < 200 && !start.Enabled; i++) { Application.DoEvents(); Thread.Sleep(50); }
+        Assert.Contains("... 已停止。", All(form).OfType<TextBox>().First(t => t.Text.Contains("正在停止")).Text);   // 停的是下载，不是预览
+    }
+
+    [Fact]
     public void StartWithNewerVersion_AsksInTheWindow()
     {
         using var tmp = new TempDir();
