@@ -252,7 +252,8 @@ public partial class HiveEngine
             using (var z = ZipFile.OpenRead(zip))
                 foreach (var e in z.Entries.Where(e => e.Name.Length > 0))
                 {
-                    var dest = Opt.FlatExtract ? Flat(dir, Safe(e.Name), e.Length) : Path.Combine(dir, e.FullName);
+                    var dest = Opt.FlatExtract ? Flat(dir, Safe(e.Name), e.Length) : Path.GetFullPath(Path.Combine(dir, e.FullName));
+                    if (!Opt.FlatExtract && !dest!.StartsWith(Path.GetFullPath(dir) + Path.DirectorySeparatorChar, StringComparison.Ordinal)) throw new IOException("条目路径跳出解压目录：" + e.FullName);
                     if (dest == null) { same++; continue; }
                     Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                     e.ExtractToFile(dest, true);
@@ -261,7 +262,7 @@ public partial class HiveEngine
             Log($"      解压 {n} 个文件{(same > 0 ? $"（同名同大小跳过 {same} 个）" : "")} → {dir}");
             if (Opt.DeleteZipAfterExtract) { File.Delete(zip); Log($"      已删除压缩包 {Path.GetFileName(zip)}"); }
         }
-        catch (Exception ex) when (ex is InvalidDataException or IOException) { Log($"      解压失败：{ex.Message}"); }
+        catch (Exception ex) when (ex is InvalidDataException or IOException or UnauthorizedAccessException) { Log($"      解压失败：{ex.Message}"); }
     }
 
     static string? Flat(string dir, string name, long size)
