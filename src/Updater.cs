@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 
@@ -107,7 +108,8 @@ namespace HiveDownloader
                 try
                 {
                     await Task.Run(() => { Download(u); CheckHash(u); Install(); });
-                    Process.Start(ExePath, string.Join(" ", _args.Select(a => "\"" + a + "\"")));
+                    // 按 Windows 命令行规则加引号：引号前和末尾的反斜杠加倍，引号写成 \"
+                    Process.Start(ExePath, string.Join(" ", _args.Select(a => "\"" + Regex.Replace(a, @"(\\*)(""|$)", m => m.Groups[1].Value + m.Groups[1].Value + (m.Groups[2].Length > 0 ? "\\\"" : "")) + "\"")));
                     f.Close();
                 }
                 catch (Exception ex)
@@ -118,10 +120,12 @@ namespace HiveDownloader
             };
         }
 
-        /// <summary>清单：网址或本地文件。</summary>
+        /// <summary>清单：网址或本地文件。清单里有哈希和下载地址，网址须是 https（本机地址除外）。</summary>
         static string Read(string src)
         {
             if (!src.StartsWith("http", StringComparison.OrdinalIgnoreCase)) return File.ReadAllText(src);
+            var uri = new Uri(src);
+            if (uri.Scheme != Uri.UriSchemeHttps && !uri.IsLoopback) throw new Exception("更新清单须用 https 地址：" + src);
             using (var wc = new WebClient { Encoding = Encoding.UTF8 }) return wc.DownloadString(src);
         }
 
@@ -171,12 +175,13 @@ namespace HiveDownloader
                 throw new Exception("SHA-256 不符（清单 " + u.Sha256 + "，实际 " + h + "）");
         }
 
-        /// <summary>运行中的 exe 改名为 .old，新文件放到原位。</summary>
+        /// <summary>运行中的 exe 改名为 .old，新文件放到原位；放不上时旧 exe 还原。</summary>
         static void Install()
         {
             File.Delete(OldFile);
             File.Move(ExePath, OldFile);
-            File.Move(PartFile, ExePath);
+            try { File.Move(PartFile, ExePath); }
+            catch { File.Move(OldFile, ExePath); throw; }   // 新文件放不上：旧 exe 放回原位
         }
     }
 }

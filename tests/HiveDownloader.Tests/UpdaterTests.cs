@@ -44,6 +44,8 @@ public sealed class UpdaterTests : IDisposable
         Assert.Equal(2, Check("未设置更新地址"));
         Environment.SetEnvironmentVariable("WMC_UPDATE_URL", "http://127.0.0.1:1/update/manifest.txt");
         Assert.Equal(2, Check("失败"));
+        Environment.SetEnvironmentVariable("WMC_UPDATE_URL", "http://update.invalid/manifest.txt");   // 非本机的明文地址：不读
+        Assert.Equal(2, Check("https"));
     }
 
     [Fact]
