@@ -107,7 +107,7 @@ namespace HiveDownloader
             {
                 hasConsole = AttachConsole(-1);
                 if (hasConsole)
-                    Console.SetOut(new StreamWriter(Console.OpenStandardOutput(), Encoding.UTF8) { AutoFlush = true });
+                    Console.SetOut(ConOut());
             }
             catch { }
 

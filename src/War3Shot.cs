@@ -395,8 +395,9 @@ internal static class War3Shot
             if (name.Length > 34) name = name[..34] + "…";
             using var font = new System.Drawing.Font("Microsoft YaHei UI", size >= 256 ? 9f : 7f);
             using var fg = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(215, 255, 255, 255));
+            using var bg = new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(120, 0, 0, 0));
             var sz = gr.MeasureString(name, font);
-            gr.FillRectangle(new System.Drawing.SolidBrush(System.Drawing.Color.FromArgb(120, 0, 0, 0)), 2, size - sz.Height - 3, Math.Min(size - 4, sz.Width + 6), sz.Height + 2);
+            gr.FillRectangle(bg, 2, size - sz.Height - 3, Math.Min(size - 4, sz.Width + 6), sz.Height + 2);
             gr.DrawString(name, font, fg, 4, size - sz.Height - 2);
         }
 
@@ -409,6 +410,7 @@ internal static class War3Shot
         {
             info = "保存失败:" + ex.Message;
             canvas.Dispose();
+            foreach (var t in texCache) t?.Dispose();
             return false;
         }
         canvas.Dispose();
