@@ -10,7 +10,7 @@ using System.Windows.Forms;
 namespace HiveDownloader
 {
     // 解码魔兽材质贴图（PNG/JPG/BMP 走 GDI，BLP 用本地解码器：BLP1 调色板 + BLP2 DXT1/3/5）。
-    // 供【模型预览】在 3D 视口里给模型贴实体纹理使用。
+    // 供出图（War3Shot）给模型贴实体纹理使用。
     internal static class TexLoad
     {
         public static Bitmap Load(string path)
@@ -68,20 +68,20 @@ namespace HiveDownloader
             int pixels = w * h;
             if (o0 + pixels > b.Length) return null;
             // alpha 层：按字节数判定为 1bit / 4bit / 8bit
-            int alphaBpp = 0; uint alphaDepth = (uint)(pixels * BitConverter.ToUInt32(b, 8) / 8);
-            if (alphaDepth > 0)
+            int alphaBpp = 0; uint alphaBytes = (uint)(pixels * BitConverter.ToUInt32(b, 8) / 8);
+            if (alphaBytes > 0)
             {
-                if ((int)alphaDepth == pixels / 8) alphaBpp = 1;
-                else if ((int)alphaDepth == pixels / 2) alphaBpp = 4;
-                else if ((int)alphaDepth == pixels) alphaBpp = 8;
+                if (alphaBytes == pixels / 8) alphaBpp = 1;
+                else if (alphaBytes == pixels / 2) alphaBpp = 4;
+                else if (alphaBytes == pixels) alphaBpp = 8;
                 else alphaBpp = 0;
             }
-            byte[] alpha = null; int aOff2 = o0 + pixels;
-            if (alphaBpp > 0 && aOff2 + (long)alphaDepth <= b.Length)
+            byte[] alpha = null; int alphaOff = o0 + pixels;
+            if (alphaBpp > 0 && alphaOff + alphaBytes <= b.Length)
             {
                 alpha = new byte[pixels];
-                byte[] ar = new byte[(int)alphaDepth];
-                Buffer.BlockCopy(b, aOff2, ar, 0, (int)alphaDepth);
+                byte[] ar = new byte[alphaBytes];
+                Buffer.BlockCopy(b, alphaOff, ar, 0, (int)alphaBytes);
                 if (alphaBpp == 8) Buffer.BlockCopy(ar, 0, alpha, 0, pixels);
                 else if (alphaBpp == 1)
                     for (int i = 0; i < pixels; i++) { int bi = i / 8, bit = i % 8; alpha[i] = (byte)(((ar[bi] >> bit) & 1) == 1 ? 255 : 0); }
@@ -95,7 +95,7 @@ namespace HiveDownloader
             {
                 int idx = b[o0 + i] * 4; byte bb = pal[idx], gg = pal[idx + 1], rr = pal[idx + 2];
                 byte a = alpha != null ? alpha[i] : (byte)255;
-                if (alpha == null && alphaDepth > 0 && idx + 3 < pal.Length) a = pal[idx + 3];
+                if (alpha == null && alphaBytes > 0 && idx + 3 < pal.Length) a = pal[idx + 3];
                 px[i * 4] = bb; px[i * 4 + 1] = gg; px[i * 4 + 2] = rr; px[i * 4 + 3] = a;
             }
             Marshal.Copy(px, 0, bd.Scan0, px.Length); bmp.UnlockBits(bd);
@@ -116,14 +116,14 @@ namespace HiveDownloader
             var rgba = new byte[w * h * 4];
             if (compression == 2)
             {
-                int bpp = alphaEnc == 0 ? 8 : 16; // DXT1 8 字节块；DXT3/DXT5 16 字节块
+                int blockBytes = alphaEnc == 0 ? 8 : 16; // DXT1 8 字节块；DXT3/DXT5 16 字节块
                 int blocksX = (w + 3) / 4, blocksY = (h + 3) / 4;
                 var blk = new byte[16];
                 for (int by = 0; by < blocksY; by++) for (int bx = 0; bx < blocksX; bx++)
                     {
-                        int o = (by * blocksX + bx) * bpp;
-                        if (o + bpp > data.Length) break;
-                        Array.Clear(blk, 0, 16); Buffer.BlockCopy(data, o, blk, 0, bpp);
+                        int o = (by * blocksX + bx) * blockBytes;
+                        if (o + blockBytes > data.Length) break;
+                        Array.Clear(blk, 0, 16); Buffer.BlockCopy(data, o, blk, 0, blockBytes);
                         var p = DecodeDxtBlock(blk, alphaEnc, alphaDepth);
                         for (int py = 0; py < 4; py++) for (int px = 0; px < 4; px++)
                             {
@@ -276,7 +276,7 @@ namespace HiveDownloader
     }
 
     // 贴图缓存库：从常见 War3/MPQ 解出目录提取（复制）材质贴图，建小写基名索引，
-    // 供【模型预览】按模型内的贴图名匹配实体材质。把常见解出目录合并进一个本地缓存目录即可。
+    // 供出图（War3Shot）按模型内的贴图名匹配实体材质。把常见解出目录合并进一个本地缓存目录即可。
     internal static class TexCache
     {
         private static string _dir;
