@@ -75,7 +75,7 @@ internal static class War3Shot
             }
         }
         catch { }
-        var texCache = new List<System.Drawing.Bitmap?>();
+        var textures = new List<System.Drawing.Bitmap?>();
         int texHit = 0, texNeed = 0;
         for (int ti = 0; ti < m.TexPath.Count; ti++)
         {
@@ -99,7 +99,7 @@ internal static class War3Shot
                 if (bmp == null) bmp = ProcTex.Make(p);
                 if (bmp != null) texHit++;
             }
-            texCache.Add(bmp);
+            textures.Add(bmp);
         }
 
         // 取要渲染的几何体：可见 + 有索引
@@ -118,8 +118,8 @@ internal static class War3Shot
             }
             g.Diag = (float)Math.Sqrt((gx1 - gx0) * (gx1 - gx0) + (gy1 - gy0) * (gy1 - gy0) + (gz1 - gz0) * (gz1 - gz0));
             // 厚度：包围盒最薄方向的尺寸
-            float zx = gx1 - gx0, zy = gy1 - gy0, zz = gz1 - gz0;
-            g.Thickness = Math.Min(Math.Abs(zx), Math.Min(Math.Abs(zy), Math.Abs(zz)));
+            float spanX = gx1 - gx0, spanY = gy1 - gy0, spanZ = gz1 - gz0;
+            g.Thickness = Math.Min(Math.Abs(spanX), Math.Min(Math.Abs(spanY), Math.Abs(spanZ)));
             // 扁平度：与面积加权平均法线几乎同向的面积占比
             {
                 float nx = 0, ny = 0, nz = 0, aw = 0;
@@ -138,7 +138,7 @@ internal static class War3Shot
                 if (nmag > 0.0001f && aw > 0.0001f)
                 {
                     nx /= nmag; ny /= nmag; nz /= nmag;
-                    float zbest = 0;
+                    float alignedArea = 0;
                     for (int k = 0; k + 2 < g.Tri.Length; k += 3)
                     {
                         int a = g.Tri[k] * 3, b = g.Tri[k + 1] * 3, c = g.Tri[k + 2] * 3;
@@ -149,9 +149,9 @@ internal static class War3Shot
                         float q = (float)Math.Sqrt(qx * qx + qy * qy + qz * qz);
                         if (q <= 0.0001f) continue;
                         float align = Math.Abs((qx * nx + qy * ny + qz * nz) / q); // 与平均法线的夹角余弦
-                        if (align > 0.985f) zbest += q * 0.5f; // 只累计几乎与整体同向的面积
+                        if (align > 0.985f) alignedArea += q * 0.5f; // 只累计几乎与整体同向的面积
                     }
-                    g.Flatness = zbest / aw; // 占比：≈1 完全同方向平面
+                    g.Flatness = alignedArea / aw; // 占比：≈1 完全同方向平面
                 }
             }
             diags.Add(g.Diag);
@@ -159,19 +159,19 @@ internal static class War3Shot
         }
         if (geos.Count == 0) { info = "没有可用几何体"; return Placeholder(pngPath, Path.GetFileNameWithoutExtension(mdxPath), size, "无可用几何体"); }
 
-        float max3 = 1f;
+        float medianDiag = 1f;
         {
             var sorted = new List<float>(diags); sorted.Sort();
-            max3 = sorted[sorted.Count / 2]; // 中位数作为"几何尺度"基准
-            if (max3 < 1f) max3 = 1f;
+            medianDiag = sorted[sorted.Count / 2]; // 中位数作为"几何尺度"基准
+            if (medianDiag < 1f) medianDiag = 1f;
         }
         // 剔除特效碎片：极少顶点的细长/超大条带，以及方向一致的扁平薄片
         var filtered = new List<Geo>();
         foreach (var g in geos)
         {
-            bool seq = g.Pos.Length / 3 <= 12 && (g.Diag > max3 * 3.5f || (g.Diag > max3 * 0.6f && g.Thickness < g.Diag * 0.08f));
-            bool fatFlat = g.Flatness > 0.9f && g.Pos.Length / 3 <= 32 && g.Diag > max3 * 0.5f;
-            if (!seq && !fatFlat) filtered.Add(g);
+            bool sliver = g.Pos.Length / 3 <= 12 && (g.Diag > medianDiag * 3.5f || (g.Diag > medianDiag * 0.6f && g.Thickness < g.Diag * 0.08f));
+            bool flatSheet = g.Flatness > 0.9f && g.Pos.Length / 3 <= 32 && g.Diag > medianDiag * 0.5f;
+            if (!sliver && !flatSheet) filtered.Add(g);
         }
         if (filtered.Count > 0) geos = filtered;
 
@@ -246,7 +246,7 @@ internal static class War3Shot
             if (!g.Visible || g.Tri == null) continue;
             int mi = g.Mats.Count > 0 ? g.Mats[0] : 0;
             var mt = (mi >= 0 && mi < m.Mats.Count) ? m.Mats[mi] : new Mat();
-            System.Drawing.Bitmap? tb = (mt.TextureId >= 0 && mt.TextureId < texCache.Count) ? texCache[mt.TextureId] : null;
+            System.Drawing.Bitmap? tb = (mt.TextureId >= 0 && mt.TextureId < textures.Count) ? textures[mt.TextureId] : null;
             bool unlit = (mt.ShadingFlags & 0x1) != 0;
             bool additive = (mt.ShadingFlags & 0x10) != 0 || (mt.ShadingFlags & 0x40) != 0;
             int filter = mt.FilterMode;
@@ -257,7 +257,7 @@ internal static class War3Shot
                 tw = tb.Width; th = tb.Height; tpix = new byte[tw * th * 4];
                 var tbd = tb.LockBits(new System.Drawing.Rectangle(0, 0, tw, th),
                     System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
-                for (int r3 = 0; r3 < th; r3++) System.Runtime.InteropServices.Marshal.Copy(tbd.Scan0 + r3 * tbd.Stride, tpix, r3 * tw * 4, tw * 4);
+                for (int row = 0; row < th; row++) System.Runtime.InteropServices.Marshal.Copy(tbd.Scan0 + row * tbd.Stride, tpix, row * tw * 4, tw * 4);
                 tb.UnlockBits(tbd);
             }
 
@@ -292,18 +292,18 @@ internal static class War3Shot
                 int i0 = g.Tri[k], i1 = g.Tri[k + 1], i2 = g.Tri[k + 2];
                 if (i0 >= vcount || i1 >= vcount || i2 >= vcount) continue;
                 faces++;
-                float ax2 = sx[i0], ay2 = sy[i0], az = sd[i0];
-                float bx2 = sx[i1], by2 = sy[i1], bz = sd[i1];
-                float ccx = sx[i2], ccy = sy[i2], ccz = sd[i2];
-                float area = (bx2 - ax2) * (ccy - ay2) - (ccx - ax2) * (by2 - ay2);
+                float ax = sx[i0], ay = sy[i0], az = sd[i0];
+                float bx = sx[i1], by = sy[i1], bz = sd[i1];
+                float cx = sx[i2], cy = sy[i2], cz = sd[i2];
+                float area = (bx - ax) * (cy - ay) - (cx - ax) * (by - ay);
                 if (Math.Abs(area) < 1e-6f) continue;
                 // 统一绕序：交换第二、三个顶点
-                if (area < 0) { (bx2, ccx) = (ccx, bx2); (by2, ccy) = (ccy, by2); (bz, ccz) = (ccz, bz); (i1, i2) = (i2, i1); area = -area; }
+                if (area < 0) { (bx, cx) = (cx, bx); (by, cy) = (cy, by); (bz, cz) = (cz, bz); (i1, i2) = (i2, i1); area = -area; }
 
-                int minx = (int)Math.Floor(Math.Min(ax2, Math.Min(bx2, ccx)));
-                int maxx = (int)Math.Ceiling(Math.Max(ax2, Math.Max(bx2, ccx)));
-                int miny = (int)Math.Floor(Math.Min(ay2, Math.Min(by2, ccy)));
-                int maxy = (int)Math.Ceiling(Math.Max(ay2, Math.Max(by2, ccy)));
+                int minx = (int)Math.Floor(Math.Min(ax, Math.Min(bx, cx)));
+                int maxx = (int)Math.Ceiling(Math.Max(ax, Math.Max(bx, cx)));
+                int miny = (int)Math.Floor(Math.Min(ay, Math.Min(by, cy)));
+                int maxy = (int)Math.Ceiling(Math.Max(ay, Math.Max(by, cy)));
                 if (maxx < 0 || minx >= size || maxy < 0 || miny >= size) continue;
                 if (minx < 0) minx = 0; if (miny < 0) miny = 0; if (maxx >= size) maxx = size - 1; if (maxy >= size) maxy = size - 1;
                 float u0 = 0, v0 = 0, u1 = 0, v1 = 0, u2 = 0, v2 = 0; bool hasUv = g.Uv != null;
@@ -317,13 +317,13 @@ internal static class War3Shot
                 {
                     for (int x = minx; x <= maxx; x++)
                     {
-                        float px = x + 0.5f, py2 = y + 0.5f;
-                        float wc = ((bx2 - ax2) * (py2 - ay2) - (px - ax2) * (by2 - ay2)) / area;
-                        float wb = ((px - ax2) * (ccy - ay2) - (ccx - ax2) * (py2 - ay2)) / area;
+                        float px = x + 0.5f, py = y + 0.5f;
+                        float wc = ((bx - ax) * (py - ay) - (px - ax) * (by - ay)) / area;
+                        float wb = ((px - ax) * (cy - ay) - (cx - ax) * (py - ay)) / area;
                         float wa = 1f - wb - wc;
                         if (wa < 0 || wb < 0 || wc < 0) continue;
                         int zi = y * size + x;
-                        float depth = wa * az + wb * bz + wc * ccz;
+                        float depth = wa * az + wb * bz + wc * cz;
                         if (depth > zbuf[zi] + 1e-5f) continue;
                         float u = wa * u0 + wb * u1 + wc * u2;
                         float v = wa * v0 + wb * v1 + wc * v2;
@@ -357,24 +357,24 @@ internal static class War3Shot
                                 else lum = 0.85f;
                             }
                             int ci = y * stride + x * 4;
-                            float sanew = aPix / 255f;
+                            float srcAlpha = aPix / 255f;
                             if (doAdd)
                             {
-                                pix[ci] = (byte)Math.Min(255, pix[ci] + br(sB, lum) * sanew);
-                                pix[ci + 1] = (byte)Math.Min(255, pix[ci + 1] + br(sG, lum) * sanew);
-                                pix[ci + 2] = (byte)Math.Min(255, pix[ci + 2] + br(sR, lum) * sanew);
+                                pix[ci] = (byte)Math.Min(255, pix[ci] + Shade(sB, lum) * srcAlpha);
+                                pix[ci + 1] = (byte)Math.Min(255, pix[ci + 1] + Shade(sG, lum) * srcAlpha);
+                                pix[ci + 2] = (byte)Math.Min(255, pix[ci + 2] + Shade(sR, lum) * srcAlpha);
                             }
                             else if (doMul)
                             {
-                                pix[ci] = (byte)(pix[ci] * br(sB, lum) / 255);
-                                pix[ci + 1] = (byte)(pix[ci + 1] * br(sG, lum) / 255);
-                                pix[ci + 2] = (byte)(pix[ci + 2] * br(sR, lum) / 255);
+                                pix[ci] = (byte)(pix[ci] * Shade(sB, lum) / 255);
+                                pix[ci + 1] = (byte)(pix[ci + 1] * Shade(sG, lum) / 255);
+                                pix[ci + 2] = (byte)(pix[ci + 2] * Shade(sR, lum) / 255);
                             }
                             else
                             {
-                                pix[ci] = (byte)(pix[ci] * (1 - sanew) + br(sB, lum) * sanew);
-                                pix[ci + 1] = (byte)(pix[ci + 1] * (1 - sanew) + br(sG, lum) * sanew);
-                                pix[ci + 2] = (byte)(pix[ci + 2] * (1 - sanew) + br(sR, lum) * sanew);
+                                pix[ci] = (byte)(pix[ci] * (1 - srcAlpha) + Shade(sB, lum) * srcAlpha);
+                                pix[ci + 1] = (byte)(pix[ci + 1] * (1 - srcAlpha) + Shade(sG, lum) * srcAlpha);
+                                pix[ci + 2] = (byte)(pix[ci + 2] * (1 - srcAlpha) + Shade(sR, lum) * srcAlpha);
                                 zbuf[zi] = depth;
                             }
                         }
@@ -410,12 +410,12 @@ internal static class War3Shot
         {
             info = "保存失败:" + ex.Message;
             canvas.Dispose();
-            foreach (var t in texCache) t?.Dispose();
+            foreach (var t in textures) t?.Dispose();
             return false;
         }
         canvas.Dispose();
 
-        foreach (var t in texCache) t?.Dispose();
+        foreach (var t in textures) t?.Dispose();
         info = $"v{m.Version}，几何 {m.Geos.Count} 组 / {faces} 面，贴图命中 {texHit}/{texNeed}";
         return true;
     }
@@ -443,5 +443,5 @@ internal static class War3Shot
     // 天空（上亮）/ 地面（下暗）
     private static readonly Color BgTop = Color.FromArgb(46, 52, 62);
     private static readonly Color BgBot = Color.FromArgb(18, 20, 26);
-    private static int br(int c, float lum) { int v = (int)(c * lum); return v > 255 ? 255 : v < 0 ? 0 : v; }
+    private static int Shade(int c, float lum) { int v = (int)(c * lum); return v > 255 ? 255 : v < 0 ? 0 : v; }
 }
