@@ -14,7 +14,6 @@ namespace HiveDownloader
         [STAThread]
         static void Main(string[] args)
         {
-            _rawArgs = args;
             Updater.CleanupOldFiles();
 
             // ---------- 检查 / 自测更新（不开窗体，结果写控制台）----------
@@ -71,9 +70,9 @@ namespace HiveDownloader
             Application.SetCompatibleTextRenderingDefault(false);
             UiScale.Init();
             var f = new MainForm();
-            if (!HasFlag(_rawArgs, "--no-update"))
+            if (!HasFlag(args, "--no-update"))
             {
-                Updater.StartBackgroundCheck(_rawArgs);
+                Updater.StartBackgroundCheck(args);
                 Updater.AttachToForm(f);
             }
             Application.Run(f);
@@ -223,7 +222,5 @@ namespace HiveDownloader
             catch { enc = Console.OutputEncoding; }
             return new StreamWriter(Console.OpenStandardOutput(), enc) { AutoFlush = true };
         }
-
-        static string[] _rawArgs = new string[0];
     }
 }
