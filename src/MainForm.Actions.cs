@@ -310,21 +310,18 @@ namespace HiveDownloader
                     byte[] data = eng.DownloadBytes(it.ThumbUrl, o.ThumbDelayMs);
                     Image img = Img.Decode(data);
                     if (img == null) throw new Exception("解码失败 " + data.Length + "字节 " + Img.LastError);
-                    var itc = it; var imgC = img;
-                    Ui(() => AddThumb(itc, imgC));
+                    Ui(() => AddThumb(it, img));
                     ok++;
                 } catch (OperationCanceledException) { break; } catch (Exception ex) {
                     fail++;
-                    string msg = ex.Message;
-                    if (fail <= 3) Ui(() => AppendLog("      缩略图失败：" + msg));
+                    if (fail <= 3) Ui(() => AppendLog("      缩略图失败：" + ex.Message));
                 }
                 if (got % 5 == 0) {
                     int done = got;
                     Ui(() => lblStatus.Text = "缩略图 " + done + "/" + items.Count + " …");
                 }
             }
-            int okN = ok, gotN = got;
-            Ui(() => { AppendLog("缩略图：成功 " + okN + " / " + gotN + " 张（失败 " + (gotN - okN) + "）"); lblStatus.Text = "缩略图 " + okN + " / " + gotN + " 张"; });
+            Ui(() => { AppendLog("缩略图：成功 " + ok + " / " + got + " 张（失败 " + (got - ok) + "）"); lblStatus.Text = "缩略图 " + ok + " / " + got + " 张"; });
         }
 
         void AddThumb(HiveItem it, Image src)
@@ -371,23 +368,22 @@ namespace HiveDownloader
             string small = it.ThumbUrl;
             Image sm;
             if (!string.IsNullOrEmpty(small) && imgCache.TryGetValue("tn:" + small, out sm)) picBig.Image = sm; else picBig.Image = null;
-            var itc = it;
             var t = new Thread(() => {
                 try {
                     string baseUrl = null;
-                    if (itc.ThumbUrl.EndsWith("_tn.jpg", StringComparison.OrdinalIgnoreCase))
-                        baseUrl = itc.ThumbUrl.Substring(0, itc.ThumbUrl.Length - "_tn.jpg".Length);
+                    if (it.ThumbUrl.EndsWith("_tn.jpg", StringComparison.OrdinalIgnoreCase))
+                        baseUrl = it.ThumbUrl.Substring(0, it.ThumbUrl.Length - "_tn.jpg".Length);
                     if (baseUrl != null) {
                         string[] exts = { ".webp", ".jpg", ".png", ".gif" };
                         foreach (var ext in exts) {
                             try {
                                 var data = ThumbEngine().DownloadBytes(baseUrl + ext, 0);
                                 Image big = Img.Decode(data);
-                                if (big != null) { imgCache[key] = big; Ui(() => { if (lvPrev.SelectedItems.Count > 0 && lvPrev.SelectedItems[0].Tag == itc) picBig.Image = big; }); return; }
+                                if (big != null) { imgCache[key] = big; Ui(() => { if (lvPrev.SelectedItems.Count > 0 && lvPrev.SelectedItems[0].Tag == it) picBig.Image = big; }); return; }
                             } catch { }
                         }
                     }
-                    Ui(() => AppendLog("      未能取得大图，显示缩略图：" + itc.Name));
+                    Ui(() => AppendLog("      未能取得大图，显示缩略图：" + it.Name));
                 } catch { }
             });
             t.IsBackground = true; t.Start();

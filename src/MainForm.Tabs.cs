@@ -134,7 +134,7 @@ namespace HiveDownloader
         static Label Head(string text)
         {
             var l = new Label {
-                Text = "  " + text, AutoSize = false, Width = CW,
+                Text = "  " + text, AutoSize = false, Width = RowWidth,
                 Font = UiScale.F("Microsoft YaHei UI", 9f, FontStyle.Bold)
             };
             l.Height = l.Font.Height + 12;
@@ -161,7 +161,7 @@ namespace HiveDownloader
         {
             var f = new FlowLayoutPanel {
                 AutoSize = true, AutoSizeMode = AutoSizeMode.GrowAndShrink,
-                WrapContents = true, Width = CW, Margin = new Padding(0), Padding = new Padding(0)
+                WrapContents = true, Width = RowWidth, Margin = new Padding(0), Padding = new Padding(0)
             };
             foreach (var c in cs) f.Controls.Add(c);
             return f;

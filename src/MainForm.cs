@@ -7,7 +7,7 @@ namespace HiveDownloader
 {
     public partial class MainForm : Form
     {
-        const int CW = 560;                              // 左侧各"行"统一的像素宽度
+        const int RowWidth = 560;                        // 左侧各"行"统一的像素宽度
 
         // ===================== 界面 =====================
         TabControl tabs;
