@@ -409,13 +409,13 @@ internal static class War3Shot
         catch (Exception ex)
         {
             info = "保存失败:" + ex.Message;
-            canvas.Dispose();
-            foreach (var t in textures) t?.Dispose();
             return false;
         }
-        canvas.Dispose();
-
-        foreach (var t in textures) t?.Dispose();
+        finally
+        {
+            canvas.Dispose();
+            foreach (var t in textures) t?.Dispose();
+        }
         info = $"v{m.Version}，几何 {m.Geos.Count} 组 / {faces} 面，贴图命中 {texHit}/{texNeed}";
         return true;
     }
