@@ -249,11 +249,12 @@ public partial class HiveEngine
         int n = 0, same = 0;
         try
         {
+            string root = Path.GetFullPath(dir) + Path.DirectorySeparatorChar;   // 文件夹模式：条目都须落在这下面
             using (var z = ZipFile.OpenRead(zip))
                 foreach (var e in z.Entries.Where(e => e.Name.Length > 0))
                 {
                     var dest = Opt.FlatExtract ? Flat(dir, Safe(e.Name), e.Length) : Path.GetFullPath(Path.Combine(dir, e.FullName));
-                    if (!Opt.FlatExtract && !dest!.StartsWith(Path.GetFullPath(dir) + Path.DirectorySeparatorChar, StringComparison.Ordinal)) throw new IOException("条目路径跳出解压目录：" + e.FullName);
+                    if (!Opt.FlatExtract && !dest!.StartsWith(root, StringComparison.Ordinal)) throw new IOException("条目路径跳出解压目录：" + e.FullName);
                     if (dest == null) { same++; continue; }
                     Directory.CreateDirectory(Path.GetDirectoryName(dest)!);
                     e.ExtractToFile(dest, true);
